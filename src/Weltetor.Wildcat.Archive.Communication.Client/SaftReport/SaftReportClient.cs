@@ -1,4 +1,5 @@
 using Weltetor.Wildcat.Archive.Communication.Common.V1.SaftReport;
+using Weltetor.Wildcat.Archive.Communication.Common.V1.SaftReport.V0.Queries.SaftEvents;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,7 +24,7 @@ namespace Weltetor.Wildcat.Archive.Communication.Client.SaftReport
         /// <param name="correlationIdProvider">The correlation ID provider.</param>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>The SAFT events query response.</returns>
-        ValueTask<Common.V1.SaftReport.V0.Queries.SaftEvents.SaftEventsQueryResponse> GetSaftEvents(Guid outletId, DateTime startDate, DateTime endDate, IXCorrelationIdProvider correlationIdProvider, CancellationToken cancellationToken);
+        ValueTask<SaftEventsQueryResponse> GetSaftEvents(Guid outletId, DateTime startDate, DateTime endDate, IXCorrelationIdProvider correlationIdProvider, CancellationToken cancellationToken);
     }
 
     /// <summary>
@@ -56,10 +57,10 @@ namespace Weltetor.Wildcat.Archive.Communication.Client.SaftReport
         /// <param name="correlationIdProvider">The correlation ID provider.</param>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>The SAFT events query response.</returns>
-        public async ValueTask<Common.V1.SaftReport.V0.Queries.SaftEvents.SaftEventsQueryResponse> GetSaftEvents(Guid outletId, DateTime publishedStartDate, DateTime publishedEndDate, IXCorrelationIdProvider correlationIdProvider,
+        public async ValueTask<SaftEventsQueryResponse> GetSaftEvents(Guid outletId, DateTime publishedStartDate, DateTime publishedEndDate, IXCorrelationIdProvider correlationIdProvider,
             CancellationToken cancellationToken)
         {
-            var query = new Common.V1.SaftReport.V0.Queries.SaftEvents.SaftEventsQuery(outletId, publishedStartDate, publishedEndDate);
+            var query = new SaftEventsQuery(outletId, publishedStartDate, publishedEndDate);
             var archiveService = GrpcClientFactory.CreateGrpcService<ISaftEventService>(_grpcChannel);
 
             return await ExecuteWithErrorHandlingAsync(async () =>
