@@ -88,8 +88,7 @@ namespace Weltetor.Wildcat.Archive.Communication.Client
 
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutCts.Token, cancellationToken);
 
-            var opts = new CallOptions(headers: headers, cancellationToken: linkedCts.Token);
-            return new CallContext(opts);
+            return new CallContext(new CallOptions(headers: headers, cancellationToken: linkedCts.Token));
         }
 
         /// <summary>
